@@ -159,7 +159,7 @@ namespace FolderRegistryScanner.Services
                     bool isDir = kv.Key.StartsWith("DIR:");
                     results.Add(new ScanItem
                     {
-                        ItemType   = isDir ? ItemType.Directory : ItemType.File,
+                        ItemType   = isDir ? ItemType.Folder : ItemType.File,
                         ChangeType = ChangeType.Added,
                         ItemPath   = isDir ? kv.Key.Substring(4) : kv.Key,
                         OldValue   = string.Empty,
@@ -175,7 +175,7 @@ namespace FolderRegistryScanner.Services
                     bool isDir = kv.Key.StartsWith("DIR:");
                     results.Add(new ScanItem
                     {
-                        ItemType   = isDir ? ItemType.Directory : ItemType.File,
+                        ItemType   = isDir ? ItemType.Folder : ItemType.File,
                         ChangeType = ChangeType.Deleted,
                         ItemPath   = isDir ? kv.Key.Substring(4) : kv.Key,
                         OldValue   = isDir ? "Directory" : FormatSize(kv.Value.size),
