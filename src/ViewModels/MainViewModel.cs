@@ -19,6 +19,9 @@ public class MainViewModel : BaseViewModel
     private ExclusionSettings _exclusions = new(); // in-memory copy, loaded from disk on startup
     private Dictionary<string, (long Size, DateTime Modified)>? _fileSnap1;
     private Dictionary<string, string>? _regSnap1;
+    // The folder and hives the baseline covers; the second scan compares the same scope.
+    private string _snapFolder1 = string.Empty;
+    private List<string> _snapHives1 = new();
     private bool _firstScanDone;
     private CancellationTokenSource? _cts;
 
@@ -418,6 +421,8 @@ public class MainViewModel : BaseViewModel
             // never leaves a half baseline with one old snapshot and one new.
             _fileSnap1   = fileSnap;
             _regSnap1    = regSnap;
+            _snapFolder1 = SelectedFolderPath;
+            _snapHives1  = selectedHives;
             _firstScanDone = true;
             StatusMessage  = "First scan complete.";
             CurrentOperation = string.Empty;
@@ -474,11 +479,11 @@ public class MainViewModel : BaseViewModel
             var allResults = new List<ScanItem>();
 
             // File comparison
-            if (_fileSnap1 != null && !string.IsNullOrWhiteSpace(SelectedFolderPath))
+            if (_fileSnap1 != null && !string.IsNullOrWhiteSpace(_snapFolder1))
             {
                 StatusMessage = "Scanning files…";
                 var snap2 = await Task.Run(
-                    () => _fileSvc.TakeSnapshot(SelectedFolderPath, progress, ct), ct);
+                    () => _fileSvc.TakeSnapshot(_snapFolder1, progress, ct), ct);
 
                 // CHECK CANCELLATION — each comparison is its own guarded block.
                 if (ct.IsCancellationRequested)
@@ -499,7 +504,7 @@ public class MainViewModel : BaseViewModel
             if (_regSnap1 != null)
             {
                 StatusMessage = "Scanning registry…";
-                var selectedHives = GetSelectedHives();
+                var selectedHives = _snapHives1;
                 var snap2 = await Task.Run(
                     () => _regSvc.TakeSnapshot(selectedHives, progress, ct), ct);
 
