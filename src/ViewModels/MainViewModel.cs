@@ -361,6 +361,7 @@ public class MainViewModel : BaseViewModel
         RegistryResults.Clear();
         FileTreeRoots.Clear();
         RegistryTreeRoots.Clear();
+        BuildMatchList();
         AddedCount = DeletedCount = ModifiedCount = 0;
         FilePageInfo = "Page 0 / 0";
         RegistryPageInfo = "Page 0 / 0";
@@ -593,12 +594,10 @@ public class MainViewModel : BaseViewModel
         ActiveFilterLabel = label;
         _filePage   = 1;
 
-        // Reset any previously highlighted search match so stale
-        // highlighted rows from the previous filter don't linger
-        // and confuse the user.
-        _searchMatches.Clear();
-        _matchIndex = -1;
-        MatchLabel  = string.Empty;
+        // Rebuild the match list for the query that stays, and reset any previously highlighted
+        // match so stale highlighted rows from the previous filter don't linger and confuse the
+        // user.
+        BuildMatchList();
         // Highlights are cleared on the full result lists, not only the visible page, so an item
         // that left the page cannot keep IsCurrentMatch set.
         foreach (var x in _allFileResults.Concat(_allRegResults)) x.IsCurrentMatch = false;
@@ -948,6 +947,7 @@ public class MainViewModel : BaseViewModel
         _activeFilter = null;
         _searchQuery = string.Empty;
         OnPropertyChanged(nameof(SearchQuery));
+        BuildMatchList();
         ActiveFilterLabel = "All Changes";
 
         // Reset pagination
