@@ -594,13 +594,10 @@ public class MainViewModel : BaseViewModel
         ActiveFilterLabel = label;
         _filePage   = 1;
 
-        // Rebuild the match list for the query that stays, and reset any previously highlighted
-        // match so stale highlighted rows from the previous filter don't linger and confuse the
-        // user.
+        // Rebuild the match list for the query that stays. It clears the highlight on the full
+        // result lists, not only the visible page, so a row that left the page cannot keep
+        // IsCurrentMatch set.
         BuildMatchList();
-        // Highlights are cleared on the full result lists, not only the visible page, so an item
-        // that left the page cannot keep IsCurrentMatch set.
-        foreach (var x in _allFileResults.Concat(_allRegResults)) x.IsCurrentMatch = false;
 
         _regPage    = 1;
         ApplyFilterAndSearch();
