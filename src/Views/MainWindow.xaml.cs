@@ -105,9 +105,8 @@ public partial class MainWindow : Window
         // Ctrl+N = Clear all
         if (e.Key == Key.N && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
         {
-            MainViewModel? mvm = DataContext as MainViewModel;
-            if (mvm != null && mvm.ClearAllCommand.CanExecute(null))
-                mvm.ClearAllCommand.Execute(null);
+            if (vm.ClearAllCommand.CanExecute(null))
+                vm.ClearAllCommand.Execute(null);
             e.Handled = true;
             return;
         }
