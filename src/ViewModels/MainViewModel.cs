@@ -267,7 +267,7 @@ public class MainViewModel : BaseViewModel
         ShowAddedCommand            = new RelayCommand(() => SetFilter(ChangeType.Added,        "Added Only"));
         ShowDeletedCommand          = new RelayCommand(() => SetFilter(ChangeType.Deleted,      "Deleted Only"));
         ShowModifiedCommand         = new RelayCommand(() => SetFilter(ChangeType.Modified,     "Modified Only"));
-        // ↓ / ↑ step through search matches across BOTH file and registry results.
+        // ◀ / ▶ and Shift+Left / Shift+Right step through search matches across BOTH file and registry results.
         FileNextPageCommand         = new RelayCommand(() => AdvanceMatch(+1));
         FilePreviousPageCommand     = new RelayCommand(() => AdvanceMatch(-1));
         RegistryNextPageCommand     = new RelayCommand(() => AdvanceMatch(+1));
@@ -505,9 +505,8 @@ public class MainViewModel : BaseViewModel
             if (_regSnap1 != null)
             {
                 StatusMessage = "Scanning registry…";
-                var selectedHives = _snapHives1;
                 var snap2 = await Task.Run(
-                    () => _regSvc.TakeSnapshot(selectedHives, progress, ct), ct);
+                    () => _regSvc.TakeSnapshot(_snapHives1, progress, ct), ct);
 
                 if (ct.IsCancellationRequested)
                 {
